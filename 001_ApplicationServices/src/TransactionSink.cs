@@ -46,7 +46,7 @@ namespace ApplicationServices
 		private bool IsDispose(IMessage msg)
 		{
 			MethodBase methodBase = RemotingServices.GetMethodBaseFromMethodMessage((IMethodMessage)msg);
-			return methodBase.DeclaringType == typeof(IDisposable);
+			return methodBase.DeclaringType == typeof(IDisposable) || methodBase == typeof(ApplicationComponent).GetMethod("Dispose", Type.EmptyTypes);
 		}
 		public IMessage SyncProcessMessage(IMessage msg) 
 		{
