@@ -25,6 +25,4 @@ for i in $(seq 50); do
 	echo stand-in | kinit "$(id -un)" > /dev/null 2>&1 && (: < /dev/tcp/127.0.0.1/1433) 2> /dev/null && break
 	sleep 0.2
 done
-code=0
-"$@" || code=$?
-exit $code
+"$@"
