@@ -41,8 +41,8 @@ namespace ApplicationServices
 			// defined values are
 			// ApplicationServices.TransactionVote.Abort == .NET TransactionVote.Commit
 			// ApplicationServices.TransactionVote.Commit == .NET TransactionVote.Abort
-			get {return (TransactionVote)(System.EnterpriseServices.ContextUtil.MyTransactionVote == System.EnterpriseServices.TransactionVote.Abort?TransactionVote.Abort:TransactionVote.Commit);}
-			set {System.EnterpriseServices.ContextUtil.MyTransactionVote = ((int)value == 0?System.EnterpriseServices.TransactionVote.Abort:System.EnterpriseServices.TransactionVote.Commit);}
+			get {return System.EnterpriseServices.ContextUtil.MyTransactionVote == System.EnterpriseServices.TransactionVote.Abort?TransactionVote.Abort:TransactionVote.Commit;}
+			set {System.EnterpriseServices.ContextUtil.MyTransactionVote = (value == TransactionVote.Abort?System.EnterpriseServices.TransactionVote.Abort:System.EnterpriseServices.TransactionVote.Commit);}
 		}
 	}
 }
