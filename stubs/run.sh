@@ -19,7 +19,7 @@ kdb5_util -r LOCALHOST -P stand-in create -s > /dev/null 2>&1
 kadmin.local -r LOCALHOST -q "addprinc -pw stand-in $(id -un)" > /dev/null 2>&1
 kadmin.local -r LOCALHOST -q "addprinc -randkey MSSQLSvc/localhost" > /dev/null 2>&1
 krb5kdc -n -r LOCALHOST 2> /dev/null & kdc=$!
-mono "$root/stubs/sqlserver/bin/Debug/net48/sqlserver.exe" "$root/002_ApplicationServicesSample/Northwind.sql" & sql=$!
+mono "$root/stubs/sqlserver/bin/Debug/net48/sqlserver.exe" "$root/ApplicationServicesSample/Northwind.sql" & sql=$!
 trap 'kill $kdc $sql; rm -rf "$tmp"' EXIT
 for i in $(seq 50); do
 	echo stand-in | kinit "$(id -un)" > /dev/null 2>&1 && (: < /dev/tcp/127.0.0.1/1433) 2> /dev/null && break
